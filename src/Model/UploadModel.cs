@@ -67,9 +67,8 @@ namespace KUploadConsole.Model
         }
 
         /// <summary>
-        /// Every case except the file-name notice releases the waiting Upload call. STARTED,
-        /// INTERRUPTED and FINISHED_COMPLETELY all count as success, so success is reported as soon
-        /// as the upload starts.
+        /// Every case except STARTED and the file-name notice releases the waiting Upload call.
+        /// Only FINISHED_COMPLETELY counts as success.
         /// </summary>
         private void KUpdateCtlEventHasOcurred(
             KUploadBase.KUploadBase.EVENT_STATUS status, string message)
@@ -85,7 +84,6 @@ namespace KUploadConsole.Model
                     _autoReset.Set();
                     break;
                 case KUploadBase.KUploadBase.EVENT_STATUS.INTERRUPTED:
-                    _uploadResult = true;
                     _autoReset.Set();
                     break;
                 case KUploadBase.KUploadBase.EVENT_STATUS.MD5IMG_ERROR:
@@ -95,8 +93,6 @@ namespace KUploadConsole.Model
                     _autoReset.Set();
                     break;
                 case KUploadBase.KUploadBase.EVENT_STATUS.STARTED:
-                    _uploadResult = true;
-                    _autoReset.Set();
                     break;
                 // Forwarded only; does not release the waiting Upload call.
                 case KUploadBase.KUploadBase.EVENT_STATUS.UPDATE_FILECURRENTUPLOAD_STARTED:
