@@ -53,10 +53,17 @@ namespace KUploadConsole.Tests
             return process;
         }
 
+        /// <summary>
+        /// The project's build output sits where this test's does, under its own folder.
+        /// </summary>
+        private static string Built(string projectFolder, string dll)
+        {
+            return Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "KUploadConsole.Tests"), projectFolder), dll);
+        }
+
         private Process StartProgram(params string[] args)
         {
-            string built = AppContext.BaseDirectory.Replace(Path.Combine("tests", "KUploadConsole.Tests"), "src");
-            return Start("dotnet", args.Prepend(Path.Combine(built, "KUploadConsole.dll")));
+            return Start("dotnet", args.Prepend(Built("src", "KUploadConsole.dll")));
         }
 
         private string Run(params string[] args)
@@ -66,8 +73,7 @@ namespace KUploadConsole.Tests
 
         private void StartDevice(string model, string endpoint)
         {
-            string built = AppContext.BaseDirectory.Replace(Path.Combine("tests", "KUploadConsole.Tests"), Path.Combine("stubs", "Device"));
-            Process device = Start("dotnet", new[] { Path.Combine(built, "Device.dll"), model, DeviceFolder, endpoint });
+            Process device = Start("dotnet", new[] { Built(Path.Combine("stubs", "Device"), "Device.dll"), model, DeviceFolder, endpoint });
             device.OutputDataReceived += (o, e) =>
             {
                 lock (_deviceLog)
