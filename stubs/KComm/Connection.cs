@@ -12,16 +12,19 @@ namespace KComm.Connections
     {
         private readonly IDisposable _link;
         private readonly Stream _stream;
+        private readonly Stream _reader;
         private readonly UdpClient _udp;
 
         /// <summary>
-        /// TCP and serial links read from the stream, UDP links from the client; the link is
-        /// disposed on Disconnect.
+        /// TCP and serial links read from the stream, through a buffer since a serial port is slow
+        /// to read a byte at a time; UDP links read from the client. The link is disposed on
+        /// Disconnect.
         /// </summary>
         public Connection(IDisposable link, Stream stream, UdpClient udp)
         {
             _link = link;
             _stream = stream;
+            _reader = stream == null ? null : new BufferedStream(stream);
             _udp = udp;
         }
 
@@ -43,7 +46,7 @@ namespace KComm.Connections
                 _stream.Write(bytes, 0, bytes.Length);
                 var line = new StringBuilder();
                 int b;
-                while ((b = _stream.ReadByte()) != '\n')
+                while ((b = _reader.ReadByte()) != '\n')
                 {
                     if (b < 0)
                         return null;
