@@ -51,7 +51,7 @@ namespace KUploadConsole.Model
 
         public bool Upload()
         {
-            // Reset before each run, since only the success events set it to true.
+            // Reset before each run, since only FINISHED_COMPLETELY sets it to true.
             _uploadResult = false;
             try
             {
