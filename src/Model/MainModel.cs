@@ -176,7 +176,7 @@ namespace KUploadConsole.Model
             }
         }
 
-        public void Diconnect()
+        public void Disconnect()
         {
             try
             {

@@ -199,7 +199,7 @@ namespace KUploadConsole.Tests
             Assert.Equal("file.bin", uploading);
             AssertUploaded(file);
             model.Reset();
-            model.Diconnect();
+            model.Disconnect();
             WaitForDeviceLog("tcp link closed");
             Assert.Equal(new[] { "#RESET", "tcp link closed" }, DeviceLog.TakeLast(2));
         }
